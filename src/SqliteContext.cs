@@ -81,24 +81,40 @@ namespace Mark.Sqlite
 
             var sql = string.Format("{0} INTO {1} ({2}) VALUES ({3})", insertOrReplace, tableInfo.Table.TableName, columns, valuesInsert);
 
-            var executed = ExecuteNonQuery(sql, dic.ToArray());
+            // last_insert_rowid is per connection, and outside a transaction every command closes
+            // it; a transaction of its own keeps it open from the INSERT to the key's read.
+            var ownTransaction = isAutoIncrementColumn && _transaction == null;
+            if (ownTransaction)
+                BeginTransaction();
 
-            // last_insert_rowid is per connection, so it must run before the connection is closed;
-            // ExecuteScalar reopens a closed one.
-            if (isAutoIncrementColumn)
+            try
             {
-                var column = tableInfo.Columns.First(t => t.IsAutoIncrement);
+                var executed = ExecuteNonQuery(sql, dic.ToArray());
 
-                sql = string.Format("select last_insert_rowid();");
+                if (isAutoIncrementColumn)
+                {
+                    var column = tableInfo.Columns.First(t => t.IsAutoIncrement);
 
-                var scalar = ExecuteScalar(sql);
+                    sql = string.Format("select last_insert_rowid();");
 
-                // The generated key is narrowed to Int32, so this fails on long properties and
-                // overflows for rowids above Int32.MaxValue.
-                column.PropertyInfo.SetValue(entity, Convert.ToInt32(scalar), null);
+                    var scalar = ExecuteScalar(sql);
+
+                    // The key is converted to the property's own type, as ExecuteReader does.
+                    var keyType = Nullable.GetUnderlyingType(column.PropertyInfo.PropertyType) ?? column.PropertyInfo.PropertyType;
+                    column.PropertyInfo.SetValue(entity, Convert.ChangeType(scalar, keyType), null);
+                }
+
+                if (ownTransaction)
+                    CommitTransaction();
+
+                return executed;
             }
-
-            return executed;
+            finally
+            {
+                // Does nothing once committed; after a failure it discards the open transaction.
+                if (ownTransaction)
+                    RollbackTransaction();
+            }
         }
 
         public int Delete<T>(T entity) where T : class, new()
