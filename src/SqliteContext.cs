@@ -1,6 +1,7 @@
 using Mark.Sqlite.Attributes;
 using Mark.Sqlite.Helper;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
@@ -21,8 +22,8 @@ namespace Mark.Sqlite
         /// SQL caches keyed by type full name and shared by all contexts; they are filled once and
         /// never rebuilt.
         /// </summary>
-        private static readonly Dictionary<string, string> DicDelete = new Dictionary<string, string>();
-        private static readonly Dictionary<string, string> DicSelect = new Dictionary<string, string>();
+        private static readonly ConcurrentDictionary<string, string> DicDelete = new ConcurrentDictionary<string, string>();
+        private static readonly ConcurrentDictionary<string, string> DicSelect = new ConcurrentDictionary<string, string>();
         public SqliteContext(SQLiteConnection connection)
         {
             _connection = connection;
@@ -60,7 +61,7 @@ namespace Mark.Sqlite
                 // assigns it and it is read back afterwards.
                 if (col.IsAutoIncrement)
                 {
-                    if (value == DBNull.Value || Convert.ToInt32(value) <= 0)
+                    if (value == DBNull.Value || Convert.ToInt64(value) <= 0)
                     {
                         isAutoIncrementColumn = true;
                         continue;
@@ -69,7 +70,8 @@ namespace Mark.Sqlite
 
                 columns.AppendFormat("{0}, ", col.ColumnName);
                 valuesInsert.AppendFormat("@{0}, ", col.ColumnName);
-                dic.Add(new SQLiteParameter(col.ColumnName, value));
+                // A char is bound as text, as its VARCHAR column expects, not as its numeric code.
+                dic.Add(new SQLiteParameter(col.ColumnName, value is char ? value.ToString() : value));
             }
 
             // Trims the trailing ", ". Throws if no column is included, e.g. when the only
@@ -136,7 +138,7 @@ namespace Mark.Sqlite
                     query.AppendFormat("{0}=@{0} AND ", col.ColumnName);
 
                 var val = col.PropertyInfo.GetValue(entity, null);
-                parameters.Add(new SQLiteParameter(col.ColumnName, val));
+                parameters.Add(new SQLiteParameter(col.ColumnName, val is char ? val.ToString() : val));
             }
 
             if (!DicDelete.ContainsKey(fullName))
@@ -144,7 +146,7 @@ namespace Mark.Sqlite
                 // Removes the trailing " AND ".
                 query = query.Remove(query.Length - 5, 5);
                 var sql = $"DELETE FROM {tableInfo.Table.TableName} WHERE {query}";
-                DicDelete.Add(fullName, sql);
+                DicDelete.TryAdd(fullName, sql);
             }
 
             return ExecuteNonQuery(DicDelete[fullName], parameters.ToArray());
@@ -167,7 +169,7 @@ namespace Mark.Sqlite
                 sbQuery = sbQuery.Remove(sbQuery.Length - 2, 2);
                 var sql = $"SELECT {sbQuery} FROM {tableInfo.Table.TableName}";
 
-                DicSelect.Add(fullName, sql);
+                DicSelect.TryAdd(fullName, sql);
             }
 
             var limit = string.Empty;
@@ -240,8 +242,8 @@ namespace Mark.Sqlite
                 cmd.CommandText = commandText;
                 cmd.Transaction = _transaction;
 
-                // The reader is never disposed before the connection is closed.
-                var dr = cmd.ExecuteReader();
+                // The reader is disposed at the end of this block, before the connection is closed.
+                using var dr = cmd.ExecuteReader();
                 var columnsOrdinal = new Dictionary<string, int>();
 
                 foreach (var col in tableInfo.Columns)
@@ -268,8 +270,8 @@ namespace Mark.Sqlite
                             columnType = Nullable.GetUnderlyingType(col.PropertyInfo.PropertyType);
 
                         // SQLite returns INTEGER values as Int64 and real values as Double, so
-                        // they are converted to the property type, e.g. Int64 to Int32.
-                        var valueConvert = value.GetType() != columnType ? Convert.ChangeType(value, columnType) : value;
+                        // they are converted to the property type, e.g. Int64 to Int32 or to an enum.
+                        var valueConvert = value.GetType() != columnType ? (columnType.IsEnum ? Enum.ToObject(columnType, value) : Convert.ChangeType(value, columnType)) : value;
 
                         col.PropertyInfo.SetValue(instaceObject, valueConvert, null);
 

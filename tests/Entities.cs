@@ -1,3 +1,4 @@
+using System;
 using Mark.Sqlite.Attributes;
 
 namespace Mark.Sqlite.Tests
@@ -70,5 +71,14 @@ namespace Mark.Sqlite.Tests
 
         [Column(IsPrimaryKey = true)]
         public int B { get; set; }
+    }
+
+    public class Evento
+    {
+        public DateTime Data { get; set; }
+        public Guid Chave { get; set; }
+        public DayOfWeek Dia { get; set; }
+        public byte Nivel { get; set; }
+        public char Sexo { get; set; }
     }
 }

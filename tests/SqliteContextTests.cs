@@ -34,6 +34,16 @@ namespace Mark.Sqlite.Tests
                 new SQLiteParameter("a", "Pessoas"), new SQLiteParameter("b", "Etiqueta"));
 
             Assert.Equal(2L, tables);
+
+            // Types with no branch of their own get a column too, and every value reads back.
+            _context.CreateTable<Evento>();
+            var evento = new Evento { Data = new DateTime(2026, 12, 13, 10, 30, 0), Chave = Guid.NewGuid(), Dia = DayOfWeek.Friday, Nivel = 200, Sexo = 'F' };
+            _context.Insert(evento);
+
+            var lido = Assert.Single(_context.Select<Evento>());
+            Assert.Equal(new object[] { evento.Data, evento.Chave, evento.Dia, evento.Nivel, evento.Sexo },
+                new object[] { lido.Data, lido.Chave, lido.Dia, lido.Nivel, lido.Sexo });
+            Assert.Equal(1, _context.Delete(evento));
         }
 
         [Fact]

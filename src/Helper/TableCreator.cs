@@ -40,7 +40,7 @@ namespace Mark.Sqlite.Helper
                         col.AllowNull == true ? "NULL" : "NOT NULL"
                         );
                 }
-                else if (columnType == typeof(bool) || columnType == typeof(byte))
+                else if (columnType == typeof(bool))
                 {
                     columnsName += string.Format(" {0} {1} {2},",
                         col.ColumnName,
@@ -57,7 +57,7 @@ namespace Mark.Sqlite.Helper
                         col.IsAutoIncrement == true ? "AUTOINCREMENT" : string.Empty
                        );
                 }
-                else if (columnType == typeof(short) || columnType == typeof(int) || columnType == typeof(long))
+                else if (columnType == typeof(byte) || columnType == typeof(short) || columnType == typeof(int) || columnType == typeof(long))
                 {
                     columnsName += string.Format(" {0} {1} {2},",
                         col.ColumnName,
@@ -73,10 +73,20 @@ namespace Mark.Sqlite.Helper
                         col.AllowNull == true ? "NULL" : "NOT NULL"
                         );
                 }
+                else
+                {
+                    // Other types (DateTime, Guid, enums...) are declared by their type name, which
+                    // the provider reads back as that type where it knows it.
+                    columnsName += string.Format(" {0} {1} {2},",
+                        col.ColumnName,
+                        columnType.Name.ToUpperInvariant(),
+                        col.AllowNull == true ? "NULL" : "NOT NULL"
+                        );
+                }
             }
 
-            // Drops the trailing comma. If no property produced a column, LastIndexOf returns -1
-            // and Remove throws.
+            // Drops the trailing comma. If the entity has no property, LastIndexOf returns -1 and
+            // Remove throws.
             columnsName = columnsName.Remove(columnsName.LastIndexOf(",", StringComparison.Ordinal));
 
             var primaryKeys = string.Empty;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using Mark.Sqlite.Attributes;
@@ -14,10 +15,10 @@ namespace Mark.Sqlite.Helper
     public abstract class TableMapper
     {
         /// <summary>
-        /// Static and shared by every mapper and context, so a type is mapped once per process; the
-        /// plain Dictionary has no locking.
+        /// Static and shared by every mapper and context, so a type is mapped once per process; a
+        /// ConcurrentDictionary, as contexts on several threads may map at the same time.
         /// </summary>
-        private static readonly Dictionary<string, TableInfo> TableInfos = new Dictionary<string, TableInfo>();
+        private static readonly ConcurrentDictionary<string, TableInfo> TableInfos = new ConcurrentDictionary<string, TableInfo>();
         protected TableInfo MapEntity<T>(T entity)
         {
             // The runtime type is used, not T, so a derived object passed as its base type gets
@@ -32,7 +33,7 @@ namespace Mark.Sqlite.Helper
                     Columns = GetColumns(entity)
                 };
 
-                TableInfos.Add(fullName, value);
+                TableInfos.TryAdd(fullName, value);
             }
 
             return TableInfos[fullName];
