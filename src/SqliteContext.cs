@@ -46,7 +46,7 @@ namespace Mark.Sqlite
 
         private int Insert<T>(T entity, bool executeInsertOrReplace) where T : class, new()
         {
-            var dic = new HashSet<SQLiteParameter>();
+            var parameters = new HashSet<SQLiteParameter>();
             var isAutoIncrementColumn = false;
             var tableInfo = this.MapEntity(entity);
 
@@ -71,7 +71,7 @@ namespace Mark.Sqlite
                 columns.AppendFormat("{0}, ", col.ColumnName);
                 valuesInsert.AppendFormat("@{0}, ", col.ColumnName);
                 // A char is bound as text, as its VARCHAR column expects, not as its numeric code.
-                dic.Add(new SQLiteParameter(col.ColumnName, value is char ? value.ToString() : value));
+                parameters.Add(new SQLiteParameter(col.ColumnName, value is char ? value.ToString() : value));
             }
 
             // Trims the trailing ", ". Throws if no column is included, e.g. when the only
@@ -91,7 +91,7 @@ namespace Mark.Sqlite
 
             try
             {
-                var executed = ExecuteNonQuery(sql, dic.ToArray());
+                var executed = ExecuteNonQuery(sql, parameters.ToArray());
 
                 if (isAutoIncrementColumn)
                 {
@@ -154,13 +154,13 @@ namespace Mark.Sqlite
 
         public IEnumerable<T> Select<T>(int? take = null) where T : class, new()
         {
-            var instace = (T)Activator.CreateInstance(typeof(T));
-            var fullName = instace.GetType().FullName;
+            var instance = (T)Activator.CreateInstance(typeof(T));
+            var fullName = instance.GetType().FullName;
             if (!DicSelect.ContainsKey(fullName))
             {
                 var sbQuery = new StringBuilder();
 
-                var tableInfo = this.MapEntity(instace);
+                var tableInfo = this.MapEntity(instance);
                 foreach (var col in tableInfo.Columns)
                 {
                     sbQuery.Append($"{col.ColumnName}, ");
@@ -255,7 +255,7 @@ namespace Mark.Sqlite
 
                 while (dr.Read())
                 {
-                    var instaceObject = (T)Activator.CreateInstance(typeof(T));
+                    var instanceObject = (T)Activator.CreateInstance(typeof(T));
 
                     foreach (var col in tableInfo.Columns)
                     {
@@ -273,11 +273,11 @@ namespace Mark.Sqlite
                         // they are converted to the property type, e.g. Int64 to Int32 or to an enum.
                         var valueConvert = value.GetType() != columnType ? (columnType.IsEnum ? Enum.ToObject(columnType, value) : Convert.ChangeType(value, columnType)) : value;
 
-                        col.PropertyInfo.SetValue(instaceObject, valueConvert, null);
+                        col.PropertyInfo.SetValue(instanceObject, valueConvert, null);
 
                     }
 
-                    resultSet.Add(instaceObject);
+                    resultSet.Add(instanceObject);
                 }
 
 
