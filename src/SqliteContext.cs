@@ -97,7 +97,7 @@ namespace Mark.Sqlite
                 {
                     var column = tableInfo.Columns.First(t => t.IsAutoIncrement);
 
-                    sql = string.Format("select last_insert_rowid();");
+                    sql = "select last_insert_rowid();";
 
                     var scalar = ExecuteScalar(sql);
 
@@ -177,9 +177,7 @@ namespace Mark.Sqlite
             if (take.HasValue && take.Value > 0)
                 limit = $" limit {take.Value}";
 
-            var result = ExecuteReader<T>(DicSelect[fullName] + limit);
-
-            return result;
+            return ExecuteReader<T>(DicSelect[fullName] + limit);
         }
 
         public int ExecuteNonQuery(string commandText, params SQLiteParameter[] parameters)

@@ -106,9 +106,7 @@ namespace Mark.Sqlite.Helper
                 }
             }
 
-            var sql = $"CREATE TABLE IF NOT EXISTS {tableInfo.Table.TableName} ({columnsName} {primaryKeys})";
-
-            return sql;
+            return $"CREATE TABLE IF NOT EXISTS {tableInfo.Table.TableName} ({columnsName} {primaryKeys})";
         }
     }
 }

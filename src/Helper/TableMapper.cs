@@ -102,9 +102,7 @@ namespace Mark.Sqlite.Helper
             // single INTEGER PRIMARY KEY.
             if (resultSet.Any() && resultSet.Count(t => t.IsAutoIncrement) > 1)
             {
-                var s = string.Format("É permitido apenas uma coluna auto-incremento por tabela. Entidade {0}", entity.GetType().Name);
-
-                throw new DuplicateAutoIncrementException(s);
+                throw new DuplicateAutoIncrementException(string.Format("É permitido apenas uma coluna auto-incremento por tabela. Entidade {0}", entity.GetType().Name));
             }
 
             // An auto-increment column is itself the key, so a composite key beside it cannot be
